@@ -231,3 +231,23 @@ namespace ScreenRec
         }
     }
 }
+
+namespace ScreenRec
+{
+    /// <summary>
+    /// 入口：--diag [标题关键词] 跑抓屏诊断，--selfcheck 跑自检，否则打开主界面。
+    /// </summary>
+    static class Program
+    {
+        [STAThread]
+        static int Main(string[] args)
+        {
+            if (args.Length > 0 && args[0] == "--diag") return Diag.Run(args);
+            if (args.Length > 0 && args[0] == "--selfcheck") { SelfCheck.Run(); return 0; }
+            System.Windows.Forms.Application.EnableVisualStyles();
+            System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+            System.Windows.Forms.Application.Run(new MainForm());
+            return 0;
+        }
+    }
+}

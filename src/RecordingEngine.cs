@@ -21,6 +21,7 @@ using SharpDX.D3DCompiler;
 using SharpDX.Direct3D;
 using SharpDX.Direct3D11;
 using SharpDX.DXGI;
+using Rectangle = System.Drawing.Rectangle;
 
 namespace ScreenRec
 {

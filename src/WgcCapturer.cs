@@ -26,6 +26,8 @@ using SharpDX.Mathematics.Interop;
 using SCFormat = SharpDX.DXGI.Format;
 using SCT2D = SharpDX.Direct3D11.Texture2D;
 using SBOX = SharpDX.DataBox;
+using FillMode = SharpDX.Direct3D11.FillMode;
+using InterpolationMode = System.Drawing.Drawing2D.InterpolationMode;
 
 namespace ScreenRec
 {
