@@ -37,6 +37,8 @@ namespace ScreenRec
         private static string _wgcError;
         private static string _dxgiError;
         private static string _reportPath;
+        /// <summary>目标窗口的屏幕区域：屏幕区域类的抓法从这里取画面。</summary>
+        private static Rectangle _area;
 
         private static void Line(string s) { Sb.AppendLine(s); }
 
@@ -127,6 +129,7 @@ namespace ScreenRec
 
             IntPtr hwnd = target.Handle;
             Rectangle r = target.Bounds;
+            _area = r;
             // The window can close between enumeration and here; probing a dead handle would only
             // give misleading failures.
             if (!Native.IsWindow(hwnd)) { Line("窗口已经关掉了。"); return; }
@@ -204,7 +207,7 @@ namespace ScreenRec
                 while (sw.ElapsedMilliseconds < 1800)
                 {
                     bool ok = false;
-                    try { ok = p.Grab(new Rectangle(0, 0, 1, 1), false); }
+                    try { ok = p.Grab(_area, false); }
                     catch { break; }
                     if (ok)
                     {

@@ -1,8 +1,11 @@
 #!/usr/bin/env bash
-# Builds the program and the tests, then runs the tests under Mono (inside Xvfb when no display
+# Builds the stand-ins, the program and the tests, then runs the tests under Mono (inside Xvfb when no display
 # is set) and ends with one "N passed, N failed" line.
 set -eu
 cd "$(dirname "$0")/.."
+bash stubs/build.sh
+export LD_LIBRARY_PATH="$PWD/stubs/out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+export MONO_PATH="$PWD/stubs/out" MONO_CONFIG="$PWD/stubs/out/mono.config"
 dotnet build tests/ScreenRec.Tests.csproj -nologo -v q
 runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
 cmd=(mono "$runner" tests/bin/Debug/net48/ScreenRec.Tests.dll -parallel none "$@")
