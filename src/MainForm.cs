@@ -24,7 +24,7 @@ namespace ScreenRec
 
         internal readonly ComboBox Mode = Combo("屏幕", "窗口", "采集设备");
         internal readonly ComboBox Source = Combo();
-        internal readonly Button Refresh = new Button { Text = "刷新", AutoSize = true };
+        internal readonly Button RefreshButton = new Button { Text = "刷新", AutoSize = true };
         internal readonly ComboBox Quality = Combo("low", "medium", "high");
         internal readonly ComboBox Fps = Combo("15", "30", "60");
         internal readonly CheckBox SystemAudio = new CheckBox { Text = "系统声音", AutoSize = true };
@@ -54,7 +54,7 @@ namespace ScreenRec
             AutoSize = true;
             AutoSizeMode = AutoSizeMode.GrowAndShrink;
             var grid = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, Dock = DockStyle.Fill, Padding = new Padding(8) };
-            Row(grid, "录制对象", Mode, Source, Refresh);
+            Row(grid, "录制对象", Mode, Source, RefreshButton);
             Row(grid, "画质 / 帧率", Quality, Fps);
             Row(grid, "声音", SystemAudio, SystemDevice, Microphone, MicDevice);
             Row(grid, "抓取", WindowContent, PreferDxgi, Hardware);
@@ -75,7 +75,7 @@ namespace ScreenRec
             FillDevices(SystemDevice, false);
             FillDevices(MicDevice, true);
             Mode.SelectedIndexChanged += delegate { FillSources(); };
-            Refresh.Click += delegate { FillSources(); };
+            RefreshButton.Click += delegate { FillSources(); };
             Mode.SelectedIndex = 0;
             if (SelfCheck.IsLowIntegrity())
                 Say("注意：程序正运行在低完整性级别（被降权/沙箱），可能录不到别的窗口，也可能存不了文件。");

@@ -33,7 +33,7 @@ sealed class TestWindow : IDisposable
 
     public void Dispose()
     {
-        try { Form.Invoke((Action)Form.Close); } catch { }
+        try { Form.Invoke((Action)(() => { Form.Close(); Application.DoEvents(); })); } catch { }
         _thread.Join(5000);
     }
 }
