@@ -69,8 +69,8 @@ namespace ScreenRec
         private double _phase;       // resampler read position (source-sample units)
         private float _prevL, _prevR; // last source frame of previous block
         /// <summary>
-        /// Counts resampled blocks; it is only consulted to stop the first block from leaving a
-        /// negative phase.
+        /// Counts resampled blocks; it is only consulted so that the first block, which has no
+        /// previous frame, never starts at a negative phase.
         /// </summary>
         private int _seenBlocks;
 
@@ -268,6 +268,9 @@ namespace ScreenRec
             double step = _mixRate / (double)TARGET_RATE; // source frames consumed per output frame
             var outl = new List<float>((int)(frames / step * 2 + 8));
             int N = frames;
+            // On the very first block there is no previous frame, so a negative phase is reset to
+            // start at input[0].
+            if (_phase < 0 && _seenBlocks == 0) _phase = 0;
             double pos = _phase;
             // Stops while i+1 is still inside this block, since each output needs the following
             // source frame.
@@ -288,9 +291,6 @@ namespace ScreenRec
             }
             // carry fractional remainder
             _phase = pos - N;
-            // On the very first block there is no previous frame, so a negative phase is reset to
-            // start at input[0].
-            if (_phase < 0 && _seenBlocks == 0) _phase = 0;
             // remember last frame for the next block's i<0 interpolation
             _prevL = input[(N-1)*2]; _prevR = input[(N-1)*2+1];
             _seenBlocks++;

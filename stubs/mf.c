@@ -23,23 +23,14 @@
 #include <time.h>
 #include <unistd.h>
 
-typedef int32_t HRESULT;
-typedef struct { uint32_t d1; uint16_t d2, d3; uint8_t d4[8]; } GUID;
-#define S_OK 0
-#define E_NOTIMPL ((HRESULT)0x80004001)
-#define E_NOINTERFACE ((HRESULT)0x80004002)
-#define E_POINTER ((HRESULT)0x80004003)
-#define E_FAIL ((HRESULT)0x80004005)
-#define E_INVALIDARG ((HRESULT)0x80070057)
-#define E_ACCESSDENIED ((HRESULT)0x80070005)
+#include "com.h"
+
 #define MF_E_ATTRIBUTENOTFOUND ((HRESULT)0xC00D36E6)
 #define MF_E_INVALIDREQUEST ((HRESULT)0xC00D36B2)
 #define MF_E_INVALIDTYPE ((HRESULT)0xC00D36B4)
 #define MF_E_NOT_FOUND ((HRESULT)0xC00D36D5)
 #define MF_E_SHUTDOWN ((HRESULT)0xC00D3E85)
 
-#define G(a, b, c, d0, d1, d2, d3, d4, d5, d6, d7) { a, b, c, { d0, d1, d2, d3, d4, d5, d6, d7 } }
-static const GUID IID_IUnknown = G(0x00000000, 0, 0, 0xC0, 0, 0, 0, 0, 0, 0, 0x46);
 static const GUID IID_IMFAttributes = G(0x2cd2d921, 0xc447, 0x44a7, 0xa1, 0x3c, 0x4a, 0xda, 0xbf, 0xc2, 0x47, 0xe3);
 static const GUID IID_IMFMediaType = G(0x44ae0fa8, 0xea31, 0x4109, 0x8d, 0x2e, 0x4c, 0xae, 0x49, 0x97, 0xc5, 0x55);
 static const GUID IID_IMFSample = G(0xc40a00f2, 0xb93a, 0x4d80, 0xae, 0x8c, 0x5a, 0x1c, 0x63, 0x4f, 0x58, 0xe4);
@@ -63,65 +54,38 @@ static const GUID MFVideoFormat_RGB32 = G(0x00000016, 0x0000, 0x0010, 0x80, 0x00
 static const GUID MF_DEVSOURCE_ATTRIBUTE_FRIENDLY_NAME = G(0x60d0e559, 0x52f8, 0x4fa2, 0xbb, 0xce, 0xac, 0xdb, 0x34, 0xa8, 0xec, 0x01);
 static const GUID MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_VIDCAP_SYMBOLIC_LINK = G(0x58f0aad8, 0x22bf, 0x4f8a, 0xbb, 0x3d, 0xd2, 0xc4, 0x97, 0x8c, 0x6e, 0x2f);
 
-static int same(const GUID *a, const GUID *b) { return memcmp(a, b, sizeof(GUID)) == 0; }
-
-/* ---------------- COM object base with an attribute store ---------------- */
+/* ---------------- attribute store ---------------- */
 
 enum { T_UINT32 = 19, T_UINT64 = 21, T_DOUBLE = 5, T_GUID = 72, T_STRING = 31, T_BLOB = 4113 };
 typedef struct { GUID key; int type; uint64_t u; double d; GUID g; void *p; uint32_t len; } Attr;
 
-typedef struct Obj Obj;
-struct Obj {
-    void **vtbl;
-    volatile long refs;
-    const GUID *iids[4];
-    void (*destroy)(Obj *);
-    Attr *attrs;
-    int nattrs;
-};
+/* Attributes, media types, samples and activation objects start with this. */
+typedef struct { Obj base; Attr *attrs; int nattrs; } AttrObj;
 
-static HRESULT QueryInterface(Obj *o, const GUID *iid, void **out)
-{
-    if (!out) return E_POINTER;
-    *out = NULL;
-    int ok = same(iid, &IID_IUnknown);
-    for (int i = 0; i < 4 && o->iids[i] && !ok; i++) ok = same(iid, o->iids[i]);
-    if (!ok) return E_NOINTERFACE;
-    __sync_add_and_fetch(&o->refs, 1);
-    *out = o;
-    return S_OK;
-}
-static uint32_t AddRef(Obj *o) { return (uint32_t)__sync_add_and_fetch(&o->refs, 1); }
 static void clear_attrs(Obj *o)
 {
-    for (int i = 0; i < o->nattrs; i++) free(o->attrs[i].p);
-    free(o->attrs); o->attrs = NULL; o->nattrs = 0;
+    AttrObj *a = (AttrObj *)o;
+    for (int i = 0; i < a->nattrs; i++) free(a->attrs[i].p);
+    free(a->attrs); a->attrs = NULL; a->nattrs = 0;
 }
-static uint32_t Release(Obj *o)
-{
-    long n = __sync_sub_and_fetch(&o->refs, 1);
-    if (n == 0) { if (o->destroy) o->destroy(o); clear_attrs(o); free(o); }
-    return (uint32_t)n;
-}
-static HRESULT notimpl(void) { return E_NOTIMPL; }
-static HRESULT ok(void) { return S_OK; }
 
-static Obj *new_obj(size_t size, void **vtbl, const GUID *a, const GUID *b, const GUID *c)
+static Obj *new_attr_obj(size_t size, void **vtbl, const GUID *a, const GUID *b)
 {
-    Obj *o = calloc(1, size);
-    o->vtbl = vtbl; o->refs = 1;
-    o->iids[0] = a; o->iids[1] = b; o->iids[2] = c;
+    Obj *o = new_obj(size, vtbl, a, b, NULL);
+    o->destroy = clear_attrs;
     return o;
 }
 
-static Attr *find(Obj *o, const GUID *k)
+static Attr *find(Obj *obj, const GUID *k)
 {
+    AttrObj *o = (AttrObj *)obj;
     for (int i = 0; i < o->nattrs; i++) if (same(&o->attrs[i].key, k)) return &o->attrs[i];
     return NULL;
 }
-static Attr *put(Obj *o, const GUID *k, int type)
+static Attr *put(Obj *obj, const GUID *k, int type)
 {
-    Attr *a = find(o, k);
+    AttrObj *o = (AttrObj *)obj;
+    Attr *a = find(obj, k);
     if (!a) {
         o->attrs = realloc(o->attrs, sizeof(Attr) * (o->nattrs + 1));
         a = &o->attrs[o->nattrs++];
@@ -153,7 +117,7 @@ static HRESULT GetAllocatedString(Obj *o, const GUID *k, uint16_t **s, uint32_t 
 static HRESULT DeleteItem(Obj *o, const GUID *k)
 {
     Attr *a = find(o, k);
-    if (a) { free(a->p); *a = o->attrs[--o->nattrs]; }
+    if (a) { free(a->p); *a = ((AttrObj *)o)->attrs[--((AttrObj *)o)->nattrs]; }
     return S_OK;
 }
 static HRESULT DeleteAllItems(Obj *o) { clear_attrs(o); return S_OK; }
@@ -170,10 +134,9 @@ static HRESULT SetString(Obj *o, const GUID *k, const uint16_t *s)
     memcpy(a->p, s, (a->len + 1) * 2);
     return S_OK;
 }
-static HRESULT GetCount(Obj *o, uint32_t *n) { *n = (uint32_t)o->nattrs; return S_OK; }
+static HRESULT GetCount(Obj *o, uint32_t *n) { *n = (uint32_t)((AttrObj *)o)->nattrs; return S_OK; }
 
-/* IUnknown (3) + IMFAttributes (30), in the SDK's order. */
-#define UNKNOWN (void *)QueryInterface, (void *)AddRef, (void *)Release
+/* IMFAttributes (30 methods after IUnknown), in the SDK's order. */
 #define ATTRIBUTES \
     (void *)notimpl, (void *)GetItemType, (void *)notimpl, (void *)notimpl, (void *)GetUINT32, (void *)GetUINT64, \
     (void *)GetDouble, (void *)GetGUID, (void *)GetStringLength, (void *)notimpl, (void *)GetAllocatedString, \
@@ -191,7 +154,7 @@ HRESULT MFCreateAttributes(Obj **out, uint32_t size)
 {
     (void)size;
     if (!out) return E_POINTER;
-    *out = new_obj(sizeof(Obj), attributes_vtbl, &IID_IMFAttributes, NULL, NULL);
+    *out = new_attr_obj(sizeof(AttrObj), attributes_vtbl, &IID_IMFAttributes, NULL);
     return S_OK;
 }
 
@@ -203,7 +166,7 @@ static void *mediatype_vtbl[] = { UNKNOWN, ATTRIBUTES, (void *)GetMajorType, (vo
 HRESULT MFCreateMediaType(Obj **out)
 {
     if (!out) return E_POINTER;
-    *out = new_obj(sizeof(Obj), mediatype_vtbl, &IID_IMFMediaType, &IID_IMFAttributes, NULL);
+    *out = new_attr_obj(sizeof(AttrObj), mediatype_vtbl, &IID_IMFMediaType, &IID_IMFAttributes);
     return S_OK;
 }
 
@@ -246,13 +209,14 @@ HRESULT MFCreateMemoryBuffer(uint32_t max, Buffer **out)
 
 /* ---------------- sample ---------------- */
 
-typedef struct { Obj base; int64_t time, duration; uint32_t flags; Buffer *bufs[8]; int nbufs; } Sample;
+typedef struct { AttrObj a; int64_t time, duration; uint32_t flags; Buffer *bufs[8]; int nbufs; } Sample;
 
-static void sample_destroy(Obj *o)
+static void release_buffers(Sample *s)
 {
-    Sample *s = (Sample *)o;
     for (int i = 0; i < s->nbufs; i++) Release(&s->bufs[i]->base);
+    s->nbufs = 0;
 }
+static void sample_destroy(Obj *o) { release_buffers((Sample *)o); clear_attrs(o); }
 static HRESULT GetSampleFlags(Sample *s, uint32_t *f) { *f = s->flags; return S_OK; }
 static HRESULT SetSampleFlags(Sample *s, uint32_t f) { s->flags = f; return S_OK; }
 static HRESULT GetSampleTime(Sample *s, int64_t *t) { *t = s->time; return S_OK; }
@@ -284,7 +248,7 @@ static HRESULT AddBuffer(Sample *s, Buffer *b)
     s->bufs[s->nbufs++] = b;
     return S_OK;
 }
-static HRESULT RemoveAllBuffers(Sample *s) { sample_destroy(&s->base); s->nbufs = 0; return S_OK; }
+static HRESULT RemoveAllBuffers(Sample *s) { release_buffers(s); return S_OK; }
 static HRESULT GetTotalLength(Sample *s, uint32_t *n)
 {
     *n = 0;
@@ -300,8 +264,8 @@ static void *sample_vtbl[] = {
 
 static Sample *new_sample(void)
 {
-    Sample *s = (Sample *)new_obj(sizeof(Sample), sample_vtbl, &IID_IMFSample, &IID_IMFAttributes, NULL);
-    s->base.destroy = sample_destroy;
+    Sample *s = (Sample *)new_attr_obj(sizeof(Sample), sample_vtbl, &IID_IMFSample, &IID_IMFAttributes);
+    s->a.base.destroy = sample_destroy;
     return s;
 }
 
@@ -524,8 +488,8 @@ static HRESULT WriteSample(SinkWriter *w, uint32_t index, Sample *smp)
             memcpy(s->last, buf->data, s->frame_bytes);
         }
     } else {
-        /* Audio by time: silence fills a gap of over 20 ms, an overlap of over 20 ms is cut. */
-        int64_t at = smp->time * s->rate / 10000000LL, frames = buf->cur / s->frame_bytes, skip = 0, tol = s->rate / 50;
+        /* Audio by time: silence fills a gap of over 50 ms, an overlap of over 50 ms is cut. */
+        int64_t at = smp->time * s->rate / 10000000LL, frames = buf->cur / s->frame_bytes, skip = 0, tol = s->rate / 20;
         if (at > s->next + tol) { pipe_push(&s->pipe, NULL, (size_t)(at - s->next) * s->frame_bytes); s->next = at; }
         else if (at < s->next - tol) skip = s->next - at < frames ? s->next - at : frames;
         if (frames > skip) pipe_push(&s->pipe, buf->data + skip * s->frame_bytes, (size_t)(frames - skip) * s->frame_bytes);

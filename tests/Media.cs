@@ -93,3 +93,42 @@ sealed class Session : IDisposable
 
     public void Dispose() { Engine.Dispose(); }
 }
+
+/// <summary>Sound for the Core Audio stand-in and measurements of recorded tracks.</summary>
+static class Sound
+{
+    /// <summary>A WAV made by ffmpeg from a lavfi source, e.g. "sine=f=440:r=44100:d=10".</summary>
+    public static string Wav(string name, string source, string codec)
+    {
+        string path = Media.TempFile(name);
+        Media.Run("ffmpeg", "-v error -y -f lavfi -i \"" + source + "\" -c:a " + codec + " \"" + path + "\"");
+        return path;
+    }
+
+    /// <summary>The left channel of the first audio track, as float at 48 kHz.</summary>
+    public static float[] Track(string path)
+    {
+        var raw = new byte[48000 * 4 * 120];
+        string probe = Media.Run("ffprobe", "-v error -select_streams a:0 -show_entries stream=duration -of default=nw=1:nk=1 \"" + path + "\"");
+        int n = (int)(double.Parse(probe.Trim(), System.Globalization.CultureInfo.InvariantCulture) * 48000);
+        Media.Run("ffmpeg", "-v error -i \"" + path + "\" -map 0:a:0 -af pan=mono|c0=c0 -ar 48000 -f f32le -", raw);
+        var x = new float[n];
+        Buffer.BlockCopy(raw, 0, x, 0, Math.Min(raw.Length, n * 4));
+        return x;
+    }
+
+    /// <summary>Amplitude of one frequency between two times: the median (or the largest) over 100 ms windows (Goertzel).</summary>
+    public static double Amplitude(float[] x, double f, double from, double to, bool largest = false)
+    {
+        var found = new System.Collections.Generic.List<double>();
+        double w = 2 * Math.PI * f / 48000, c = 2 * Math.Cos(w);
+        for (int a = (int)(from * 48000); a + 4800 <= Math.Min(x.Length, (int)(to * 48000)); a += 4800)
+        {
+            double s1 = 0, s2 = 0;
+            for (int i = a; i < a + 4800; i++) { double s0 = x[i] + c * s1 - s2; s2 = s1; s1 = s0; }
+            found.Add(2 * Math.Sqrt(Math.Max(0, s1 * s1 + s2 * s2 - c * s1 * s2)) / 4800);
+        }
+        found.Sort();
+        return found.Count == 0 ? 0 : found[largest ? found.Count - 1 : found.Count / 2];
+    }
+}
