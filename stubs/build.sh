@@ -6,7 +6,7 @@ cd "$(dirname "$0")"
 mkdir -p out
 gcc -shared -fPIC -O2 -Wall -o out/libwin32stub.so win32.c -lX11 -lpthread
 for n in user32 gdi32 kernel32 advapi32 winmm; do ln -sf libwin32stub.so "out/lib$n.so"; done
-gcc -shared -fPIC -O2 -Wall -Wno-unused-const-variable -o out/libmfstub.so mf.c -lpthread
+gcc -shared -fPIC -O2 -Wall -o out/libmfstub.so mf.c -lpthread
 for n in mfplat mfreadwrite mf; do ln -sf libmfstub.so "out/lib$n.so"; done
 gcc -shared -fPIC -O2 -Wall -o out/libole32.so audio.c
 # Mono looks for lib<name>.dll.so, and its own config sends gdi32.dll to libgdiplus: map each DLL

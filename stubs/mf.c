@@ -543,3 +543,176 @@ HRESULT MFCreateSinkWriterFromURL(const uint16_t *url, void *stream, Obj *attrs,
     *out = w;
     return S_OK;
 }
+
+/* ---------------- video capture device: a media file played by ffmpeg ---------------- */
+
+static const uint16_t camera_link[] = u"\\\\?\\usb#vid_0000&pid_0000&mi_00#stub#{e5323777-f976-4f5b-9b55-b94699c46e44}\\global";
+static const uint16_t camera_name[] = u"模拟采集卡 (Stub Camera)";
+
+typedef struct { Obj base; char *file; uint32_t width, height, fps_num, fps_den; pid_t pid; int out, shutdown; int64_t frames; } Source;
+typedef struct { Obj base; Source *source; } Reader;
+
+static void source_destroy(Obj *o)
+{
+    Source *s = (Source *)o;
+    if (s->pid > 0) { kill(s->pid, SIGTERM); close(s->out); waitpid(s->pid, NULL, 0); }
+    free(s->file);
+}
+/* Ends the player; a ReadSample blocked on it returns at once. */
+static HRESULT source_Shutdown(Source *s) { s->shutdown = 1; if (s->pid > 0) kill(s->pid, SIGTERM); return S_OK; }
+static void *source_vtbl[] = {
+    UNKNOWN, (void *)notimpl, (void *)notimpl, (void *)notimpl, (void *)notimpl, (void *)notimpl, (void *)notimpl,
+    (void *)ok, (void *)ok, (void *)ok, (void *)source_Shutdown
+};
+
+/* Size and rate of the file's first video stream, from ffprobe. */
+static int probe(Source *s)
+{
+    char *argv[] = { "ffprobe", "-v", "error", "-select_streams", "v:0", "-show_entries", "stream=width,height,r_frame_rate",
+                     "-of", "csv=p=0", s->file, NULL };
+    int out = -1;
+    pid_t pid = spawn(argv, NULL, NULL, &out);
+    if (pid < 0) return 0;
+    char line[128] = { 0 };
+    size_t n = 0;
+    ssize_t r;
+    while (n < sizeof line - 1 && (r = read(out, line + n, sizeof line - 1 - n)) > 0) n += (size_t)r;
+    close(out);
+    waitpid(pid, NULL, 0);
+    return sscanf(line, "%u,%u,%u/%u", &s->width, &s->height, &s->fps_num, &s->fps_den) == 4 && s->width && s->height && s->fps_num && s->fps_den;
+}
+
+static const char *camera_file(void)
+{
+    const char *f = getenv("STUB_CAMERA_FILE");
+    return f && *f && access(f, R_OK) == 0 ? f : NULL;
+}
+
+static HRESULT create_source(Source **out)
+{
+    const char *file = camera_file();
+    if (!file) return (HRESULT)0x80070002;               /* the device is gone */
+    Source *s = (Source *)new_obj(sizeof(Source), source_vtbl, &IID_IMFMediaSource, &IID_IMFMediaEventGenerator, NULL);
+    s->base.destroy = source_destroy;
+    s->file = strdup(file);
+    if (!probe(s)) { Release(&s->base); return E_FAIL; }
+    *out = s;
+    return S_OK;
+}
+
+static HRESULT ActivateObject(Obj *a, const GUID *iid, void **out)
+{
+    (void)a;
+    Source *s;
+    HRESULT hr = create_source(&s);
+    if (hr < 0) return hr;
+    hr = QueryInterface(&s->base, iid, out);
+    Release(&s->base);
+    return hr;
+}
+static void *activate_vtbl[] = { UNKNOWN, ATTRIBUTES, (void *)ActivateObject, (void *)ok, (void *)ok };
+
+HRESULT MFEnumDeviceSources(Obj *attrs, Obj ***out, uint32_t *count)
+{
+    (void)attrs;
+    if (!out || !count) return E_POINTER;
+    *out = NULL; *count = 0;
+    if (!camera_file()) return S_OK;
+    Obj *a = new_attr_obj(sizeof(AttrObj), activate_vtbl, &IID_IMFActivate, &IID_IMFAttributes);
+    SetString(a, &MF_DEVSOURCE_ATTRIBUTE_FRIENDLY_NAME, camera_name);
+    SetString(a, &MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_VIDCAP_SYMBOLIC_LINK, camera_link);
+    *out = malloc(sizeof(Obj *));                        /* freed with CoTaskMemFree */
+    (*out)[0] = a;
+    *count = 1;
+    return S_OK;
+}
+
+HRESULT MFCreateDeviceSource(Obj *attrs, Source **out)
+{
+    if (!attrs || !out) return E_POINTER;
+    Attr *link = find(attrs, &MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_VIDCAP_SYMBOLIC_LINK);
+    if (!link || link->type != T_STRING || link->len != wlen(camera_link) || memcmp(link->p, camera_link, link->len * 2))
+        return (HRESULT)0x80070002;                      /* no device with that link */
+    return create_source(out);
+}
+
+static HRESULT reader_CurrentType(Reader *r, uint32_t stream, Obj **out)
+{
+    (void)stream;
+    Source *s = r->source;
+    MFCreateMediaType(out);
+    SetGUID(*out, &MF_MT_MAJOR_TYPE, &MFMediaType_Video);
+    SetGUID(*out, &MF_MT_SUBTYPE, &MFVideoFormat_RGB32);
+    SetUINT64(*out, &MF_MT_FRAME_SIZE, (uint64_t)s->width << 32 | s->height);
+    SetUINT64(*out, &MF_MT_FRAME_RATE, (uint64_t)s->fps_num << 32 | s->fps_den);
+    SetUINT32(*out, &MF_MT_DEFAULT_STRIDE, s->width * 4);
+    return S_OK;
+}
+static HRESULT reader_NativeType(Reader *r, uint32_t stream, uint32_t index, Obj **out)
+{
+    return index ? MF_E_NOT_FOUND : reader_CurrentType(r, stream, out);
+}
+/* The video processor converts to RGB32, the one output type offered. */
+static HRESULT reader_SetType(Reader *r, uint32_t stream, void *reserved, Obj *type)
+{
+    (void)r; (void)stream; (void)reserved;
+    GUID sub;
+    return GetGUID(type, &MF_MT_SUBTYPE, &sub) >= 0 && same(&sub, &MFVideoFormat_RGB32) ? S_OK : MF_E_INVALIDTYPE;
+}
+
+/* Blocks until the next frame of the file, decoded in real time and looped. */
+static HRESULT ReadSample(Reader *r, uint32_t stream, uint32_t control, uint32_t *actual, uint32_t *flags, int64_t *ts, Sample **out)
+{
+    (void)stream; (void)control;
+    Source *s = r->source;
+    if (actual) *actual = 0;
+    if (flags) *flags = 0;
+    if (out) *out = NULL;
+    if (s->shutdown) return MF_E_SHUTDOWN;
+    if (!s->pid) {
+        char *argv[] = { "ffmpeg", "-v", "error", "-re", "-stream_loop", "-1", "-i", s->file, "-an", "-f", "rawvideo",
+                         "-pix_fmt", "bgra", "-", NULL };
+        s->pid = spawn(argv, NULL, NULL, &s->out);
+        if (s->pid < 0) { s->pid = 0; return E_FAIL; }
+    }
+    size_t size = (size_t)s->width * s->height * 4, got = 0;
+    Buffer *b = new_buffer((uint32_t)size);
+    while (got < size) {
+        ssize_t n = read(s->out, b->data + got, size - got);
+        if (n < 0 && errno == EINTR) continue;
+        if (n <= 0) break;
+        got += (size_t)n;
+    }
+    if (got < size) {                                     /* ffmpeg ended: the device is gone */
+        Release(&b->base);
+        if (flags) *flags = 2;                            /* MF_SOURCE_READERF_ENDOFSTREAM */
+        return s->shutdown ? MF_E_SHUTDOWN : S_OK;
+    }
+    b->cur = (uint32_t)size;
+    Sample *smp = new_sample();
+    AddBuffer(smp, b);
+    Release(&b->base);
+    smp->time = s->frames++ * 10000000LL * s->fps_den / s->fps_num;
+    smp->duration = 10000000LL * s->fps_den / s->fps_num;
+    if (ts) *ts = smp->time;
+    if (out) *out = smp; else Release(&smp->a.base);
+    return S_OK;
+}
+static void reader_destroy(Obj *o) { Release(&((Reader *)o)->source->base); }
+static void *reader_vtbl[] = {
+    UNKNOWN, (void *)ok, (void *)ok, (void *)reader_NativeType, (void *)reader_CurrentType, (void *)reader_SetType,
+    (void *)notimpl, (void *)ReadSample, (void *)ok, (void *)notimpl, (void *)notimpl
+};
+
+HRESULT MFCreateSourceReaderFromMediaSource(Source *source, Obj *attrs, Reader **out)
+{
+    (void)attrs;
+    if (!source || !out) return E_POINTER;
+    if (source->base.vtbl != source_vtbl) return E_INVALIDARG;
+    Reader *r = (Reader *)new_obj(sizeof(Reader), reader_vtbl, &IID_IMFSourceReader, NULL, NULL);
+    r->base.destroy = reader_destroy;
+    AddRef(&source->base);
+    r->source = source;
+    *out = r;
+    return S_OK;
+}
