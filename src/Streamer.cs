@@ -36,6 +36,8 @@ namespace ScreenRec
         private volatile bool _stopping;
         private volatile string _lastLine;
         private readonly ManualResetEvent _outputOpen = new ManualResetEvent(false);
+        /// <summary>两路输入格式已全给出：不让 ffmpeg 先攒几秒数据去探测格式。</summary>
+        private const string Raw = " -probesize 32 -analyzeduration 0 ";
 
         public bool Start(string url, int width, int height, int fps, bool audio, out string error)
         {
@@ -49,10 +51,10 @@ namespace ScreenRec
             {
                 _listener = new TcpListener(IPAddress.Loopback, 0);
                 _listener.Start();
-                audioIn = " -f s16le -ar 48000 -ac 2 -i tcp://127.0.0.1:" + ((IPEndPoint)_listener.LocalEndpoint).Port;
+                audioIn = " -f s16le -ar 48000 -ac 2" + Raw + "-i tcp://127.0.0.1:" + ((IPEndPoint)_listener.LocalEndpoint).Port;
             }
             long kbps = Math.Max(1000, (long)width * height * fps / 10000);
-            string args = "-hide_banner -nostats -f rawvideo -pix_fmt nv12 -s " + width + "x" + height + " -r " + fps + " -i -" +
+            string args = "-hide_banner -nostats -f rawvideo -pix_fmt nv12 -s " + width + "x" + height + " -r " + fps + Raw + "-i -" +
                 audioIn + " -c:v " + Encoder + " -preset veryfast -tune zerolatency -pix_fmt yuv420p -g " + (fps * 2) +
                 " -b:v " + kbps + "k" + (audio ? " -c:a aac -b:a 128k" : "") + " -f flv \"" + url + "\"";
             var psi = new ProcessStartInfo(exe, args)

@@ -329,6 +329,30 @@ static void pipe_close(Pipe *p)
     p->started = 0;
 }
 
+/* ffmpeg and ffprobe as found on PATH when the library is loaded. */
+static char ffmpeg_exe[4096] = "ffmpeg", ffprobe_exe[4096] = "ffprobe";
+
+static void locate(const char *name, char *out)
+{
+    const char *path = getenv("PATH");
+    while (path && *path) {
+        const char *end = strchr(path, ':');
+        size_t n = end ? (size_t)(end - path) : strlen(path);
+        if (n && n + strlen(name) + 2 < 4096) {
+            char cand[4096];
+            snprintf(cand, sizeof cand, "%.*s/%s", (int)n, path, name);
+            if (access(cand, X_OK) == 0) { strcpy(out, cand); return; }
+        }
+        path = end ? end + 1 : NULL;
+    }
+}
+
+__attribute__((constructor)) static void find_tools(void)
+{
+    locate("ffmpeg", ffmpeg_exe);
+    locate("ffprobe", ffprobe_exe);
+}
+
 /* Starts a program with the given pipes' read ends as its fds 0 and 3 (and the write end of
    `out`, when given, as its stdout). Returns the pid, or -1. */
 extern char **environ;
@@ -434,7 +458,7 @@ static HRESULT BeginWriting(SinkWriter *w)
     if (w->writing || !w->nstreams) return MF_E_INVALIDREQUEST;
     char *argv[64], buf[16][64];
     int n = 0, b = 0;
-    argv[n++] = "ffmpeg"; argv[n++] = "-hide_banner"; argv[n++] = "-loglevel"; argv[n++] = "error"; argv[n++] = "-y";
+    argv[n++] = ffmpeg_exe; argv[n++] = "-hide_banner"; argv[n++] = "-loglevel"; argv[n++] = "error"; argv[n++] = "-y";
     Stream *v = NULL, *a = NULL;
     for (int i = 0; i < w->nstreams; i++) {
         if (!w->streams[i].has_input) return MF_E_INVALIDREQUEST;
@@ -568,7 +592,7 @@ static void *source_vtbl[] = {
 /* Size and rate of the file's first video stream, from ffprobe. */
 static int probe(Source *s)
 {
-    char *argv[] = { "ffprobe", "-v", "error", "-select_streams", "v:0", "-show_entries", "stream=width,height,r_frame_rate",
+    char *argv[] = { ffprobe_exe, "-v", "error", "-select_streams", "v:0", "-show_entries", "stream=width,height,r_frame_rate",
                      "-of", "csv=p=0", s->file, NULL };
     int out = -1;
     pid_t pid = spawn(argv, NULL, NULL, &out);
@@ -670,7 +694,7 @@ static HRESULT ReadSample(Reader *r, uint32_t stream, uint32_t control, uint32_t
     if (out) *out = NULL;
     if (s->shutdown) return MF_E_SHUTDOWN;
     if (!s->pid) {
-        char *argv[] = { "ffmpeg", "-v", "error", "-re", "-stream_loop", "-1", "-i", s->file, "-an", "-f", "rawvideo",
+        char *argv[] = { ffmpeg_exe, "-v", "error", "-re", "-stream_loop", "-1", "-i", s->file, "-an", "-f", "rawvideo",
                          "-pix_fmt", "bgra", "-", NULL };
         s->pid = spawn(argv, NULL, NULL, &s->out);
         if (s->pid < 0) { s->pid = 0; return E_FAIL; }

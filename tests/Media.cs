@@ -109,8 +109,7 @@ static class Sound
     public static float[] Track(string path)
     {
         var raw = new byte[48000 * 4 * 120];
-        string probe = Media.Run("ffprobe", "-v error -select_streams a:0 -show_entries stream=duration -of default=nw=1:nk=1 \"" + path + "\"");
-        int n = (int)(double.Parse(probe.Trim(), System.Globalization.CultureInfo.InvariantCulture) * 48000);
+        int n = (int)(Media.Duration(path) * 48000);
         Media.Run("ffmpeg", "-v error -i \"" + path + "\" -map 0:a:0 -af pan=mono|c0=c0 -ar 48000 -f f32le -", raw);
         var x = new float[n];
         Buffer.BlockCopy(raw, 0, x, 0, Math.Min(raw.Length, n * 4));
