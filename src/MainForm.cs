@@ -44,8 +44,8 @@ namespace ScreenRec
         internal readonly Button PauseButton = new Button { Text = "暂停", AutoSize = true, Enabled = false };
         internal readonly Button StopButton = new Button { Text = "停止", AutoSize = true, Enabled = false };
         internal readonly Label Status = new Label { AutoSize = true, Text = "就绪" };
-        internal readonly TextBox Messages = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Width = 480, Height = 90 };
-        private readonly PictureBox _preview = new PictureBox { Width = 480, Height = 270, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Black };
+        internal readonly TextBox Messages = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Width = 480, Height = 70 };
+        private readonly PictureBox _preview = new PictureBox { Width = 320, Height = 180, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Black };
         private readonly Timer _timer = new Timer { Interval = 500 };
 
         public MainForm()
