@@ -112,14 +112,7 @@ public class AudioTests : IDisposable
         using (var s = new Session())
         {
             RecordOptions o = Options("pause_audio.mp4", true, false);
-            s.Engine.Start(o);
-            Thread.Sleep(2000);
-            s.Engine.Pause();
-            Thread.Sleep(2000);
-            s.Engine.Resume();
-            Thread.Sleep(2000);
-            s.Engine.Stop();
-            s.Wait();
+            s.RecordWithPause(o);
             float[] x = Sound.Track(o.OutputPath);
             Assert.InRange(x.Length / 48000.0, 3.5, 4.6);
             Assert.InRange(Sound.Amplitude(x, 1000, 0, x.Length / 48000.0, true), 0, 0.05);

@@ -89,6 +89,19 @@ sealed class Session : IDisposable
         Wait();
     }
 
+    /// <summary>2 s recording, 2 s paused, 2 s recording.</summary>
+    public void RecordWithPause(RecordOptions o)
+    {
+        Engine.Start(o);
+        Thread.Sleep(2000);
+        Engine.Pause();
+        Thread.Sleep(2000);
+        Engine.Resume();
+        Thread.Sleep(2000);
+        Engine.Stop();
+        Wait();
+    }
+
     public void Wait() { Assert.True(_done.WaitOne(30000), "the recording did not end"); }
 
     public void Dispose() { Engine.Dispose(); }

@@ -78,14 +78,7 @@ public class StreamTests : IDisposable
         using (var s = new Session())
         {
             RecordOptions o = Options("streamed_pause.mp4", r.Url);
-            s.Engine.Start(o);
-            Thread.Sleep(2000);
-            s.Engine.Pause();
-            Thread.Sleep(2000);
-            s.Engine.Resume();
-            Thread.Sleep(2000);
-            s.Engine.Stop();
-            s.Wait();
+            s.RecordWithPause(o);
             r.Finish();
             Assert.InRange(Media.Duration(o.OutputPath), 3.5, 4.6);
             Assert.InRange(Media.Duration(r.File), 5.3, 7.0);
