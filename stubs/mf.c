@@ -403,7 +403,7 @@ typedef struct { Obj base; char *path; Stream streams[2]; int nstreams, writing,
 
 static HRESULT finish(SinkWriter *w)
 {
-    if (w->finalized || !w->writing) return w->finalized ? MF_E_INVALIDREQUEST : MF_E_INVALIDREQUEST;
+    if (w->finalized || !w->writing) return MF_E_INVALIDREQUEST;
     w->finalized = 1;
     for (int i = 0; i < w->nstreams; i++) pipe_close(&w->streams[i].pipe);
     int status = 0;
