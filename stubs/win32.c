@@ -24,14 +24,23 @@ static Display *dpy;
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static int x_error;
 
-static int on_error(Display *d, XErrorEvent *e) { (void)d; (void)e; x_error = 1; return 0; }
+static XErrorHandler other;     /* the handler set by someone else (Mono's WinForms) for its own display */
 
-/* Opens the display once; every X call below runs under the lock. */
+static int on_error(Display *d, XErrorEvent *e)
+{
+    if (d != dpy && other) return other(d, e);
+    x_error = 1;
+    return 0;
+}
+
+/* Opens the display once and puts our error handler back in front, since the handler is one for the
+ * whole process and WinForms sets its own; every X call below runs under the lock. */
 static Display *X(void)
 {
-    if (!dpy) {
-        dpy = XOpenDisplay(NULL);
-        if (dpy) XSetErrorHandler(on_error);
+    if (!dpy) dpy = XOpenDisplay(NULL);
+    if (dpy) {
+        XErrorHandler h = XSetErrorHandler(on_error);
+        if (h != on_error) other = h;
     }
     return dpy;
 }

@@ -33,7 +33,7 @@ sealed class TestWindow : IDisposable
 
     public void Dispose()
     {
-        try { Form.Invoke((Action)(() => { Form.Close(); Application.DoEvents(); })); } catch { }
+        try { Form.Invoke((Action)(() => { Form.Close(); Application.ExitThread(); })); } catch { }
         _thread.Join(5000);
     }
 }

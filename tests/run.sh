@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Builds the stand-ins, the program and the tests, then runs the tests under Mono (inside Xvfb when no display
-# is set) and ends with one "N passed, N failed" line.
+# is set, and stopped after 25 minutes should it hang) and ends with one "N passed, N failed" line.
 set -eu
 cd "$(dirname "$0")/.."
 bash stubs/build.sh
@@ -8,7 +8,7 @@ export LD_LIBRARY_PATH="$PWD/stubs/out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export MONO_PATH="$PWD/stubs/out" MONO_CONFIG="$PWD/stubs/out/mono.config"
 dotnet build tests/ScreenRec.Tests.csproj -nologo -v q
 runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
-cmd=(mono "$runner" tests/bin/Debug/net48/ScreenRec.Tests.dll -parallel none "$@")
+cmd=(timeout -k 10 1500 mono "$runner" tests/bin/Debug/net48/ScreenRec.Tests.dll -parallel none "$@")
 [ -n "${DISPLAY:-}" ] || cmd=(xvfb-run -a -s "-screen 0 1280x720x24" "${cmd[@]}")
 log=$(mktemp)
 set +e
