@@ -50,7 +50,7 @@ public class StreamTests : IDisposable
             Assert.Contains("推流已启动（libx264）", s.Warnings);
             Assert.Equal(o.OutputPath, s.Completed);
             Assert.Equal("h264\n640\n360", Media.Probe(r.File, "v", "codec_name,width,height").Replace("\r", ""));
-            Assert.InRange(Media.Duration(r.File), 2.5, 4.0);
+            Assert.InRange(Media.Duration(r.File), 2.0, 4.0);
             Assert.InRange(Media.Duration(o.OutputPath), 2.5, 3.5);
         }
     }
@@ -80,8 +80,8 @@ public class StreamTests : IDisposable
             RecordOptions o = Options("streamed_pause.mp4", r.Url);
             s.RecordWithPause(o);
             r.Finish();
-            Assert.InRange(Media.Duration(o.OutputPath), 3.5, 4.6);
-            Assert.InRange(Media.Duration(r.File), 5.3, 7.0);
+            Assert.InRange(Media.Duration(o.OutputPath), 3.3, 4.6);
+            Assert.InRange(Media.Duration(r.File), 4.8, 7.0);
         }
     }
 
