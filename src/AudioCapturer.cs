@@ -108,6 +108,9 @@ namespace ScreenRec
                 hr = _endpoint.Activate(ref IID_IAudioClient, CLSCTX_ALL, IntPtr.Zero, out pClient);
                 if (hr < 0) { Error = "无法激活音频客户端"; return false; }
                 _client = (IAudioClient)Marshal.GetObjectForIUnknown(pClient);
+                // The wrapper holds its own reference; the one Activate returned is dropped here, so
+                // Dispose's release frees the client.
+                Marshal.Release(pClient);
                 hr = _client.GetMixFormat(out _mixFormatPtr);
                 if (hr < 0) { Error = "无法读取音频格式"; return false; }
                 // Only channels, rate, block alignment, tag and bit depth are taken from the
@@ -139,6 +142,7 @@ namespace ScreenRec
                 hr = _client.GetService(ref IID_IAudioCaptureClient, out pCap);
                 if (hr < 0) { Error = "无法获取音频采集接口"; return false; }
                 _capture = (IAudioCaptureClient)Marshal.GetObjectForIUnknown(pCap);
+                Marshal.Release(pCap);
                 hr = _client.Start();
                 if (hr < 0) { Error = "无法启动音频采集"; return false; }
                 // Set before the thread starts so CaptureLoop's first check does not exit

@@ -196,7 +196,7 @@ namespace ScreenRec
             try
             {
                 p = factory();
-                if (p == null) { result.Note = "创建失败：" + (_wgcError ?? _dxgiError ?? "未知原因"); return result; }
+                if (p == null) { result.Note = "创建失败：" + (_dxgiError ?? _wgcError ?? "未知原因"); return result; }
                 result.Mode = p.Mode;
 
                 var sw = Stopwatch.StartNew();

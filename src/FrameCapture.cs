@@ -116,6 +116,11 @@ float4 PSMain(VSOut i) : SV_TARGET
         /// False until the first complete Grab; the bitmap methods return null before that.
         /// </summary>
         private bool _haveFrame;
+        /// <summary>
+        /// Set when PrimeFrame kept the desktop image in _srcTex; a Grab that finds no newer image
+        /// draws that one, so a static desktop still gives a first frame.
+        /// </summary>
+        private bool _primed;
         private bool _disposed;
 
         public IntPtr Bits { get { return _bits; } }
@@ -124,18 +129,20 @@ float4 PSMain(VSOut i) : SV_TARGET
         public int Height { get { return _outH; } }
         public string Mode { get { return "DXGI"; } }
 
-        /// <summary>创建采集实例；任何一步失败返回 null（调用方回落到 GDI）。</summary>
+        /// <summary>创建采集实例；任何一步失败就释放已建好的部分并返回 null（调用方回落到 GDI）。</summary>
         public static DxgiCapturer TryCreate(int outWidth, int outHeight, out string error)
         {
             error = null;
+            DxgiCapturer c = null;
             try
             {
-                var c = new DxgiCapturer();
+                c = new DxgiCapturer();
                 c.Init(outWidth, outHeight);
                 return c;
             }
             catch (Exception ex)
             {
+                if (c != null) c.Dispose();
                 error = ex.Message;
                 return null;
             }
@@ -220,12 +227,15 @@ float4 PSMain(VSOut i) : SV_TARGET
         {
             try
             {
+                _primed = false;
                 OutputDuplicateFrameInformation fi;
                 Resource res;
-                // Waits up to 200 ms; a frame acquired here is released at once, so the next Grab
-                // gets a fresh one and never holds two frames.
+                // Waits up to 200 ms; a frame acquired here is copied into _srcTex and released at
+                // once, so the next Grab never holds two frames and can still draw this image.
                 _dup.AcquireNextFrame(200, out fi, out res);
-                if (res != null) res.Dispose();
+                if (res != null)
+                    using (res)
+                    using (var tex = res.QueryInterface<Texture2D>()) { EnsureSourceTexture(tex); _ctx.CopyResource(tex, _srcTex); _primed = true; }
                 _dup.ReleaseFrame();
             }
             catch
@@ -306,18 +316,22 @@ float4 PSMain(VSOut i) : SV_TARGET
 
             EnsureOutputFor(src);
 
+            // A Recreate that failed left no duplication: each Grab tries again and reports no frame
+            // until one is made.
+            if (_dup == null) { try { Recreate(); } catch { } return false; }
+
             OutputDuplicateFrameInformation frameInfo;
             Resource desktop = null;
             try
             {
                 // A zero timeout never blocks. When the desktop has not changed since the last
                 // acquire, DXGI reports WaitTimeout, and Grab returns false while the previous
-                // frame stays in Bits.
+                // frame stays in Bits, unless PrimeFrame's image has not been drawn yet.
                 _dup.AcquireNextFrame(0, out frameInfo, out desktop);
             }
             catch (SharpDXException e)
             {
-                if (e.ResultCode == SharpDX.DXGI.ResultCode.WaitTimeout) return false;
+                if (e.ResultCode == SharpDX.DXGI.ResultCode.WaitTimeout && !_primed) return false;
                 // After a lost duplication the object is rebuilt on output 0; even if that fails,
                 // this call just reports no frame.
                 if (e.ResultCode == SharpDX.DXGI.ResultCode.AccessLost || e.ResultCode == SharpDX.DXGI.ResultCode.InvalidCall)
@@ -327,17 +341,18 @@ float4 PSMain(VSOut i) : SV_TARGET
                     return false;
                 }
                 // Any other DXGI error reaches the caller; desktop is still null, so the finally
-                // block releases nothing.
-                throw;
+                // block releases nothing. A timeout gets here only to draw the primed image.
+                if (e.ResultCode != SharpDX.DXGI.ResultCode.WaitTimeout) throw;
             }
 
             try
             {
-                using (var tex = desktop.QueryInterface<Texture2D>())
-                {
-                    EnsureSourceTexture(tex);
-                    _ctx.CopyResource(tex, _srcTex);
-                }
+                if (desktop != null)
+                    using (var tex = desktop.QueryInterface<Texture2D>())
+                    {
+                        EnsureSourceTexture(tex);
+                        _ctx.CopyResource(tex, _srcTex);
+                    }
 
                 // Example: monitor at (1920,0) sized 1920×1080 and region (2020,100,800,600) give
                 // u0≈0.052, v0≈0.093, u1≈0.469, v1≈0.648. That strip is stretched to the full
@@ -371,6 +386,7 @@ float4 PSMain(VSOut i) : SV_TARGET
                 // Set only after the full copy, so the bitmap methods never see a half-written
                 // first frame.
                 _haveFrame = true;
+                _primed = false;
                 return true;
             }
             finally

@@ -76,7 +76,8 @@ namespace ScreenRec
                     for (int x = 0; x < w; x += 2)
                     {
                         // For an odd width the last column uses its own pixel as its right
-                        // neighbour.
+                        // neighbour, and its V byte, which would fall past the chroma row, is left
+                        // out.
                         int x1 = Math.Min(w - 1, x + 1);
                         int sb = p0[x*4] + p0[x1*4] + p1[x*4] + p1[x1*4];
                         int sg = p0[x*4+1] + p0[x1*4+1] + p1[x*4+1] + p1[x1*4+1];
@@ -87,7 +88,7 @@ namespace ScreenRec
                         int v = (112*sr - 94*sg - 18*sb + 512 >> 10) + 128;
                         if (u < 0) u = 0; else if (u > 255) u = 255;
                         if (v < 0) v = 0; else if (v > 255) v = 255;
-                        dstRow[x] = (byte)u; dstRow[x + 1] = (byte)v;
+                        dstRow[x] = (byte)u; if (x + 1 < w) dstRow[x + 1] = (byte)v;
                     }
                 }
             }

@@ -449,7 +449,7 @@ namespace ScreenRec
                             }
                         }
                     }
-                    catch (Exception sex) { RaiseWarning("推流异常：" + sex.Message); stream = null; }
+                    catch (Exception sex) { RaiseWarning("推流异常：" + sex.Message); try { stream.Dispose(); } catch { } stream = null; }
                 }
 
                 timeBeginPeriod(1);
@@ -459,7 +459,7 @@ namespace ScreenRec
                 // The clock starts only after all setup is done, so the recorded time begins with
                 // the loop.
                 _clock.Start();
-                RunLoop(o, capturer, overlay, writer);
+                RunLoop(o, ref capturer, overlay, writer);
                 _clock.Stop();
                 timeEndPeriod(1);
             }
@@ -475,6 +475,8 @@ namespace ScreenRec
                 // The mixer is stopped first so no more audio reaches the writer while the later
                 // parts close.
                 try { if (mixer != null) mixer.Stop(); } catch { }
+                // 下一次录制若不带声音，就不能再碰这个已停的混音器（电平、暂停、开写都从 _mixer 取）。
+                _mixer = null;
                 // 推流先于本地编码器关闭。
                 try { if (stream != null) stream.Stop(); } catch { }
                 try { if (stream != null) stream.Dispose(); } catch { }
@@ -549,9 +551,10 @@ namespace ScreenRec
 
         /// <summary>
         /// Runs until _stopRequested is set, a disk or window failure occurs, or an exception
-        /// propagates to RunSafe. The local capturer may be swapped for GDI inside the loop.
+        /// propagates to RunSafe. The capturer may be swapped for GDI inside the loop; it is passed
+        /// by reference, so RunSafe's finally disposes the one in use.
         /// </summary>
-        private void RunLoop(RecordOptions o, IFrameProvider capturer, TutorialOverlay overlay, Mp4Writer writer)
+        private void RunLoop(RecordOptions o, ref IFrameProvider capturer, TutorialOverlay overlay, Mp4Writer writer)
         {
             // For example, 30 fps gives 333,333 ticks per frame.
             long frameIntervalHns = 10000000L / Math.Max(1, o.Fps);   // 一帧的时间（100 纳秒单位）

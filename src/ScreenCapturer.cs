@@ -69,7 +69,7 @@ namespace ScreenRec
             // The pixel pointer comes back through bits, and that memory belongs to the DIB, so it
             // is freed when _dib is deleted.
             _dib = Native.CreateDIBSection(_memDc, ref bmi, 0 /* DIB_RGB_COLORS */, out bits, IntPtr.Zero, 0);
-            if (_dib == IntPtr.Zero) throw new InvalidOperationException("无法创建截图缓冲区");
+            if (_dib == IntPtr.Zero) { Dispose(); throw new InvalidOperationException("无法创建截图缓冲区"); }
             _bits = bits;
             // With the DIB selected into _memDc, every blit into _memDc writes straight into
             // _bits.
@@ -128,11 +128,11 @@ namespace ScreenRec
                 if (iconInfo.hbmMask != IntPtr.Zero) Native.DeleteObject(iconInfo.hbmMask);
             }
 
-            // Both the offset into the source and the hotspot are scaled into output pixels; for
-            // example a cursor at x=1000 with source left 200, hotspot 10 and scale 0.5 gives
-            // (800-10)*0.5 = 395.
-            int dx = (int)Math.Round((ci.ptScreenPos.X - src.Left) * sx - hotX * sx);
-            int dy = (int)Math.Round((ci.ptScreenPos.Y - src.Top) * sy - hotY * sy);
+            // The offset into the source is scaled into output pixels, the hotspot is not, because
+            // the cursor is drawn at its own size; for example a cursor at x=1000 with source left
+            // 200, hotspot 10 and scale 0.5 gives 800*0.5-10 = 390.
+            int dx = (int)Math.Round((ci.ptScreenPos.X - src.Left) * sx) - hotX;
+            int dy = (int)Math.Round((ci.ptScreenPos.Y - src.Top) * sy) - hotY;
             // Width and height of 0 draw the cursor at its own size, unscaled, so it looks
             // relatively larger in a downscaled capture.
             Native.DrawIconEx(_memDc, dx, dy, ci.hCursor, 0, 0, 0, IntPtr.Zero, 3 /* DI_NORMAL */);

@@ -179,19 +179,21 @@ internal sealed class WgcCapturer : IFrameProvider, IDisposable
 
     /// <summary>
     /// Any exception from construction or Init becomes a null result plus its message, leaving the
-    /// caller to choose another capturer.
+    /// caller to choose another capturer; a capturer whose Init failed is disposed first.
     /// </summary>
     public static WgcCapturer TryCreate(int outWidth, int outHeight, IntPtr hwnd, out string error)
     {
         error = null;
+        WgcCapturer c = null;
         try
         {
-            var c = new WgcCapturer(outWidth, outHeight, hwnd);
+            c = new WgcCapturer(outWidth, outHeight, hwnd);
             c.Init();
             return c;
         }
         catch (Exception ex)
         {
+            if (c != null) c.Dispose();
             error = ex.Message;
             return null;
         }
@@ -503,7 +505,8 @@ internal sealed class WgcCapturer : IFrameProvider, IDisposable
                 }
             }
         }
-        catch { /* 忽略单帧错误，继续使用上一帧 */ }
+        // 设备被移除（驱动重置、显卡拔出）后每帧都会失败 → 回退；其余单帧错误忽略，继续使用上一帧
+        catch { lock (_lock) if (!_disposed && _device.DeviceRemovedReason.Failure) _failed = true; }
     }
 
     /// <summary>从捕获帧获取 ID3D11Texture2D（调用者负责 Dispose）。</summary>
@@ -522,6 +525,8 @@ internal sealed class WgcCapturer : IFrameProvider, IDisposable
             // frame.
             if (hr < 0) return null;
             var dxgi = (IDirect3DDxgiInterfaceAccess)Marshal.GetObjectForIUnknown(accessPtr);
+            // The wrapper holds its own reference, so the one QueryInterface added is dropped.
+            Marshal.Release(accessPtr);
             Guid texIid = new Guid("6f15aaf2-d208-4e89-9ab4-489535d34f9c"); // ID3D11Texture2D
             IntPtr texPtr = dxgi.GetInterface(ref texIid);
             if (texPtr == IntPtr.Zero) return null;
@@ -597,25 +602,28 @@ internal sealed class WgcCapturer : IFrameProvider, IDisposable
         if (_disposed) return;
         _disposed = true;
         // Session and pool go first so no further callbacks start; _disposed being set also makes
-        // running callbacks return early.
+        // later callbacks return early.
         try { if (_session != null) _session.Dispose(); } catch { }
         try { if (_pool != null) _pool.Dispose(); } catch { }
         try { if (_item != null) _item = null; } catch { }   // GraphicsCaptureItem 无 IDisposable 接口
-        // 图形资源
-        try { if (_srcView != null) _srcView.Dispose(); } catch { }
-        try { if (_srcTex != null) _srcTex.Dispose(); } catch { }
-        try { if (_rtView != null) _rtView.Dispose(); } catch { }
-        try { if (_rtTex != null) _rtTex.Dispose(); } catch { }
-        try { if (_staging != null) _staging.Dispose(); } catch { }
-        try { if (_vs != null) _vs.Dispose(); } catch { }
-        try { if (_ps != null) _ps.Dispose(); } catch { }
-        try { if (_sampler != null) _sampler.Dispose(); } catch { }
-        try { if (_rasterizer != null) _rasterizer.Dispose(); } catch { }
-        // Unbinds anything still set on the context before the context and the device are
-        // released.
-        try { if (_ctx != null && !_ctx.IsDisposed) _ctx.ClearState(); } catch { }
-        try { if (_ctx != null) _ctx.Dispose(); } catch { }
-        try { if (_device != null) _device.Dispose(); } catch { }
+        // 图形资源：在 _lock 里释放，正在跑的帧回调先做完，之后的回调看到 _disposed 就返回
+        lock (_lock)
+        {
+            try { if (_srcView != null) _srcView.Dispose(); } catch { }
+            try { if (_srcTex != null) _srcTex.Dispose(); } catch { }
+            try { if (_rtView != null) _rtView.Dispose(); } catch { }
+            try { if (_rtTex != null) _rtTex.Dispose(); } catch { }
+            try { if (_staging != null) _staging.Dispose(); } catch { }
+            try { if (_vs != null) _vs.Dispose(); } catch { }
+            try { if (_ps != null) _ps.Dispose(); } catch { }
+            try { if (_sampler != null) _sampler.Dispose(); } catch { }
+            try { if (_rasterizer != null) _rasterizer.Dispose(); } catch { }
+            // Unbinds anything still set on the context before the context and the device are
+            // released.
+            try { if (_ctx != null && !_ctx.IsDisposed) _ctx.ClearState(); } catch { }
+            try { if (_ctx != null) _ctx.Dispose(); } catch { }
+            try { if (_device != null) _device.Dispose(); } catch { }
+        }
         try { if (_cpuHandle.IsAllocated) _cpuHandle.Free(); } catch { }
         // 释放回退捕获器
         try { _fallback.Dispose(); } catch { }

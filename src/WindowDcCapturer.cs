@@ -49,7 +49,7 @@ namespace ScreenRec
                 biCompression = 0        // BI_RGB
             };
             _outDib = Native.CreateDIBSection(_outDc, ref bi, 0, out _outBits, IntPtr.Zero, 0);
-            if (_outDib == IntPtr.Zero) throw new InvalidOperationException("无法创建截图缓冲区");
+            if (_outDib == IntPtr.Zero) { Dispose(); throw new InvalidOperationException("无法创建截图缓冲区"); }
             _outOld = Native.SelectObject(_outDc, _outDib);
             Native.SetStretchBltMode(_outDc, 4 /* HALFTONE */);
             Native.SetBrushOrgEx(_outDc, 0, 0, IntPtr.Zero);

@@ -48,6 +48,14 @@ public class AudioTests : IDisposable
             float[] x = Sound.Track(o.OutputPath);
             Assert.InRange(Sound.Amplitude(x, 440, 0.5, 2.5), 0.42, 0.58);
             Assert.InRange(Sound.Amplitude(x, 600, 0.5, 2.5, true), 0, 0.05);
+
+            // 同一个引擎接着录一段不带声音的：电平条是 0，不沿用上一段已停的混音器
+            s.Engine.Start(Options("after_sound.mp4", false, false));
+            Thread.Sleep(1000);
+            Assert.Equal(0f, s.Engine.AudioLevel);
+            s.Engine.Stop();
+            s.Wait();
+            Assert.EndsWith("after_sound.mp4", s.Completed);
         }
     }
 

@@ -102,7 +102,7 @@ sealed class Session : IDisposable
         Wait();
     }
 
-    public void Wait() { Assert.True(_done.WaitOne(30000), "the recording did not end"); }
+    public void Wait() { Assert.True(_done.WaitOne(30000), "the recording did not end"); _done.Reset(); }
 
     public void Dispose() { Engine.Dispose(); }
 }

@@ -42,6 +42,8 @@ public class RulesTests
         Assert.All(new ArraySegment<byte>(nv, 0, w * h), px => Assert.Equal(235, px));
         // 色度平面 h/2 行（奇数高度最后一行亮度没有色度行），每个字节都是 128
         for (int i = w * h; i < w * h + (h / 2) * (w & ~1); i++) Assert.Equal(128, nv[i]);
+        // 色度平面之后的字节不许写：奇数宽度最后一对的 V 会落到行外
+        for (int i = w * h + (h / 2) * w; i < nv.Length; i++) Assert.Equal(0, nv[i]);
     }
 
     [Fact]
