@@ -14,8 +14,8 @@ using System.Windows.Forms;
 namespace ScreenRec
 {
     /// <summary>
-    /// Mixes two independently captured sources, A (microphone) and B (system sound via
-    /// loopback capture), both already resampled to 48 kHz stereo float, into 48 kHz int16 LE
+    /// Mixes two independently captured sources, A (system sound via loopback capture) and B
+    /// (microphone), both already resampled to 48 kHz stereo float, into 48 kHz int16 LE
     /// stereo PCM for the writer.
     /// </summary>
     internal sealed class AudioMixer : IDisposable
@@ -144,17 +144,17 @@ namespace ScreenRec
                     if (!_open) { lock (_lock) { KeepTail(_a, PrerollFrames*2); KeepTail(_b, PrerollFrames*2); } Thread.Sleep(5); continue; }
                     int availA, availB;
                     lock (_lock) { availA = HasSourceA ? _a.Count / 2 : 0; availB = HasSourceB ? _b.Count / 2 : 0; }
-                    bool roA = HasSourceA, roB = HasSourceB;
+                    bool hasA = HasSourceA, hasB = HasSourceB;
                     // Mix once 20 ms is buffered: with both sources present only as much as both
                     // have, otherwise whatever the active source has.
-                    int avail = (roA && roB) ? Math.Min(availA, availB) : Math.Max(availA, availB);
+                    int avail = (hasA && hasB) ? Math.Min(availA, availB) : Math.Max(availA, availB);
                     // 960 frames is 20 ms at 48 kHz, and 2400 frames caps a chunk at 50 ms. With A
                     // at 3000 and B at 1200 frames, 1200 are mixed.
                     if (avail >= 960)
                     {
                         int maxFrames = Math.Min(avail, 2400);
-                        if (_paused) { lock (_lock) { if (roA) _a.RemoveRange(0, Math.Min(_a.Count, maxFrames * 2)); if (roB) _b.RemoveRange(0, Math.Min(_b.Count, maxFrames * 2)); } }
-                        else { MixAndWrite(maxFrames, avail, roA, roB); _lastWriteTick = Environment.TickCount; }
+                        if (_paused) { lock (_lock) { if (hasA) _a.RemoveRange(0, Math.Min(_a.Count, maxFrames * 2)); if (hasB) _b.RemoveRange(0, Math.Min(_b.Count, maxFrames * 2)); } }
+                        else { MixAndWrite(maxFrames, avail, hasA, hasB); _lastWriteTick = Environment.TickCount; }
                     }
                     else if (!_paused && Environment.TickCount - _lastWriteTick > 40)
                     {

@@ -198,14 +198,14 @@ namespace ScreenRec
                 int th = Math.Max(1, (int)Math.Round(_outH * (double)tw / _outW));
                 using (var src = new Bitmap(_outW, _outH, Stride, PixelFormat.Format32bppRgb, _bits))
                 {
-                    var prev = new Bitmap(tw, th, PixelFormat.Format32bppRgb);
-                    using (Graphics g = Graphics.FromImage(prev))
+                    var preview = new Bitmap(tw, th, PixelFormat.Format32bppRgb);
+                    using (Graphics g = Graphics.FromImage(preview))
                     {
                         g.InterpolationMode = InterpolationMode.Bilinear;
                         g.PixelOffsetMode = PixelOffsetMode.Half;
                         g.DrawImage(src, new Rectangle(0, 0, tw, th));
                     }
-                    return prev;
+                    return preview;
                 }
             }
         }

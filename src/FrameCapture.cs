@@ -270,9 +270,9 @@ float4 PSMain(VSOut i) : SV_TARGET
                     // all, best stays -1 and nothing changes.
                     for (int oi = 0; oi < count; oi++)
                     {
-                        using (var out_ = adapter.GetOutput(oi))
+                        using (var output = adapter.GetOutput(oi))
                         {
-                            Rectangle b = ToRect(out_.Description.DesktopBounds);
+                            Rectangle b = ToRect(output.Description.DesktopBounds);
                             Rectangle inter = Rectangle.Intersect(b, src);
                             int area = inter.Width * inter.Height;
                             // 选跟窗口重叠面积最大的那块

@@ -346,7 +346,7 @@ namespace ScreenRec
                     // Exceptions are turned into error text so the fallback chain below still
                     // runs.
                     try { wgc = WgcCapturer.TryCreate(_outWidth, _outHeight, o.WindowHandle, out wgcErr); }
-                    catch (Exception wex) { wgcErr = wex.Message; }
+                    catch (Exception wgcEx) { wgcErr = wgcEx.Message; }
                     if (wgc != null)
                     {
                         if (ProbeProvider(wgc, o)) { capturer = wgc; }
@@ -449,7 +449,7 @@ namespace ScreenRec
                             }
                         }
                     }
-                    catch (Exception sex) { RaiseWarning("推流异常：" + sex.Message); try { stream.Dispose(); } catch { } stream = null; }
+                    catch (Exception streamEx) { RaiseWarning("推流异常：" + streamEx.Message); try { stream.Dispose(); } catch { } stream = null; }
                 }
 
                 timeBeginPeriod(1);
@@ -579,7 +579,7 @@ namespace ScreenRec
             // ticks per segment.
             long segDurationHns = segSec > 0 ? (long)segSec * 10000000L : long.MaxValue;
             long segStartHns = 0;      // 当前段起点（活动时间轴）
-            long lastWrittenFrameHns = 0; // 上一次写下的帧序号；新帧必须排在它后面
+            long lastWrittenFrame = 0; // 上一次写下的帧序号；新帧必须排在它后面
             long nextDiskCheck = 0;
 
             Mp4Writer cur = writer;  // 当前活动段；真正写库以字段 _writerRef 为准
@@ -648,10 +648,10 @@ namespace ScreenRec
                 // If a grab throws, the loop switches to GDI permanently for this session. An
                 // exception from the retry grab is not caught here and ends the recording.
                 try { got = capturer.Grab(src, false); }
-                catch (Exception gex)
+                catch (Exception grabEx)
                 {
                     // GPU 路径出问题就退回 GDI，别让整段录制停住。
-                    RaiseWarning("抓屏异常，已回退 GDI：" + gex.Message);
+                    RaiseWarning("抓屏异常，已回退 GDI：" + grabEx.Message);
                     try { capturer.Dispose(); } catch { }
                     capturer = new ScreenCapturer(_outWidth, _outHeight);
                     _captureMode = capturer.Mode;
@@ -704,31 +704,31 @@ namespace ScreenRec
                     // switch.
                     startRecHns = -1;
                     hnsNow = 0;
-                    lastWrittenFrameHns = 0;  // 新文件时间戳从 0 起，不能接上一段的末尾
+                    lastWrittenFrame = 0;  // 新文件时间戳从 0 起，不能接上一段的末尾
                 }
                 // Guards against a zero frame interval.
-                long hper = frameIntervalHns > 0 ? frameIntervalHns : 333333L;
+                long hnsPerFrame = frameIntervalHns > 0 ? frameIntervalHns : 333333L;
                 // Rounds the elapsed time to the nearest frame index. For example, at 30 fps an
                 // elapsed time of 1,000,000 gives (1,000,000 + 166,666) / 333,333 = 3.
-                long target = (hnsNow + hper / 2) / hper;
+                long target = (hnsNow + hnsPerFrame / 2) / hnsPerFrame;
                 // The index never drops below 1, so the first sample is stamped one interval in.
                 if (target < 1) target = 1;
                 // If the index has not advanced, the frame falls into an already-written slot and
                 // is dropped.
-                if (target > lastWrittenFrameHns)
+                if (target > lastWrittenFrame)
                 {
                     // 重复帧上限：最多补到目标的前 4 帧之前，避免回写时间过长。
-                    long start = lastWrittenFrameHns + 1;
+                    long start = lastWrittenFrame + 1;
                     long capStart = target - 4;
                     if (capStart < 1) capStart = 1;
                     if (start < capStart) start = capStart;
                     for (long ft = start; ft < target; ft++)
                     {
-                        cur.WriteVideo(nv12, ft * hper, hper);
+                        cur.WriteVideo(nv12, ft * hnsPerFrame, hnsPerFrame);
                         Interlocked.Increment(ref _frames);
                     }
-                    cur.WriteVideo(nv12, target * hper, hper);
-                    lastWrittenFrameHns = target;
+                    cur.WriteVideo(nv12, target * hnsPerFrame, hnsPerFrame);
+                    lastWrittenFrame = target;
                     Streamer st = _streamerRef;
                     // The streamer gets one copy per loop iteration, never the filler repeats.
                     if (st != null) st.WriteVideo(nv12);

@@ -23,9 +23,7 @@ using SharpDX.Direct3D;
 using SharpDX.Direct3D11;
 using SharpDX.DXGI;
 using SharpDX.Mathematics.Interop;
-using SCFormat = SharpDX.DXGI.Format;
-using SCT2D = SharpDX.Direct3D11.Texture2D;
-using SBOX = SharpDX.DataBox;
+using DataBox = SharpDX.DataBox;
 using FillMode = SharpDX.Direct3D11.FillMode;
 using InterpolationMode = System.Drawing.Drawing2D.InterpolationMode;
 
@@ -99,19 +97,19 @@ internal sealed class WgcCapturer : IFrameProvider, IDisposable
     private GraphicsCaptureSession _session;
 
     // 源 → 输出缩放管线
-    private SCT2D _srcTex;           // 从捕获帧 CopyResource 到这里（SRV）
+    private Texture2D _srcTex;       // 从捕获帧 CopyResource 到这里（SRV）
     /// <summary>
     /// Rebuilt together with _srcTex whenever the capture size changes, because CopyResource needs
     /// source and destination of identical dimensions.
     /// </summary>
     private ShaderResourceView _srcView;
-    private SCT2D _rtTex;            // 渲染目标（输出尺寸）
+    private Texture2D _rtTex;        // 渲染目标（输出尺寸）
     private RenderTargetView _rtView;
     /// <summary>
     /// The only texture here the CPU can map for reading, which is why each frame costs one extra
     /// GPU copy out of _rtTex.
     /// </summary>
-    private SCT2D _staging;          // CPU-readable 输出
+    private Texture2D _staging;      // CPU-readable 输出
 
     // 缩放 shader（全屏三角形）
     private VertexShader _vs;
@@ -267,10 +265,10 @@ internal sealed class WgcCapturer : IFrameProvider, IDisposable
     private void CreatePipeline()
     {
         // 输出渲染目标
-        _rtTex = new SCT2D(_device, new Texture2DDescription
+        _rtTex = new Texture2D(_device, new Texture2DDescription
         {
             Width = _outW, Height = _outH, MipLevels = 1, ArraySize = 1,
-            Format = SCFormat.B8G8R8A8_UNorm, SampleDescription = new SampleDescription(1, 0),
+            Format = Format.B8G8R8A8_UNorm, SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Default, BindFlags = BindFlags.RenderTarget,
             CpuAccessFlags = CpuAccessFlags.None, OptionFlags = ResourceOptionFlags.None
         });
@@ -278,10 +276,10 @@ internal sealed class WgcCapturer : IFrameProvider, IDisposable
         _rtView = new RenderTargetView(_device, _rtTex);
 
         // Readback staging
-        _staging = new SCT2D(_device, new Texture2DDescription
+        _staging = new Texture2D(_device, new Texture2DDescription
         {
             Width = _outW, Height = _outH, MipLevels = 1, ArraySize = 1,
-            Format = SCFormat.B8G8R8A8_UNorm, SampleDescription = new SampleDescription(1, 0),
+            Format = Format.B8G8R8A8_UNorm, SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Staging, BindFlags = BindFlags.None,
             CpuAccessFlags = CpuAccessFlags.Read, OptionFlags = ResourceOptionFlags.None
         });
@@ -325,10 +323,10 @@ internal sealed class WgcCapturer : IFrameProvider, IDisposable
         try { if (_srcView != null) { _srcView.Dispose(); _srcView = null; } } catch { }
         try { if (_srcTex != null) { _srcTex.Dispose(); _srcTex = null; } } catch { }
 
-        _srcTex = new SCT2D(_device, new Texture2DDescription
+        _srcTex = new Texture2D(_device, new Texture2DDescription
         {
             Width = Math.Max(2, w), Height = Math.Max(2, h), MipLevels = 1, ArraySize = 1,
-            Format = SCFormat.B8G8R8A8_UNorm, SampleDescription = new SampleDescription(1, 0),
+            Format = Format.B8G8R8A8_UNorm, SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Default, BindFlags = BindFlags.ShaderResource,
             CpuAccessFlags = CpuAccessFlags.None, OptionFlags = ResourceOptionFlags.None
         });
@@ -484,7 +482,7 @@ internal sealed class WgcCapturer : IFrameProvider, IDisposable
                         _ctx.CopyResource(_rtTex, _staging);
                         // The map for reading waits until the GPU has finished the copies into
                         // _staging.
-                        SBOX db = _ctx.MapSubresource(_staging, 0, MapMode.Read, SharpDX.Direct3D11.MapFlags.None);
+                        DataBox db = _ctx.MapSubresource(_staging, 0, MapMode.Read, SharpDX.Direct3D11.MapFlags.None);
                         try
                         {
                             // 4) 逐行拷贝（处理 RowPitch）
@@ -510,7 +508,7 @@ internal sealed class WgcCapturer : IFrameProvider, IDisposable
     }
 
     /// <summary>从捕获帧获取 ID3D11Texture2D（调用者负责 Dispose）。</summary>
-    private SCT2D GetTexture(Direct3D11CaptureFrame frame)
+    private Texture2D GetTexture(Direct3D11CaptureFrame frame)
     {
         var surface = frame.Surface;
         if (surface == null) return null;
@@ -532,7 +530,7 @@ internal sealed class WgcCapturer : IFrameProvider, IDisposable
             if (texPtr == IntPtr.Zero) return null;
             // The wrapper takes over the reference returned by GetInterface; the caller's using
             // block releases it.
-            return new SCT2D(texPtr);
+            return new Texture2D(texPtr);
         }
         finally { Marshal.Release(iunk); }
     }
@@ -582,14 +580,14 @@ internal sealed class WgcCapturer : IFrameProvider, IDisposable
         int th = Math.Max(1, (int)Math.Round(_outH * (double)tw / _outW));
         using (var srcBmp = new Bitmap(_outW, _outH, _stride, PixelFormat.Format32bppRgb, _bits))
         {
-            var prev = new Bitmap(tw, th, PixelFormat.Format32bppRgb);
-            using (Graphics g = Graphics.FromImage(prev))
+            var preview = new Bitmap(tw, th, PixelFormat.Format32bppRgb);
+            using (Graphics g = Graphics.FromImage(preview))
             {
                 g.InterpolationMode = InterpolationMode.Bilinear;
                 g.PixelOffsetMode = PixelOffsetMode.Half;
                 g.DrawImage(srcBmp, new Rectangle(0, 0, tw, th));
             }
-            return prev;
+            return preview;
         }
     }
 

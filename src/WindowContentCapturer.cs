@@ -60,7 +60,7 @@ internal sealed class WindowContentCapturer : IFrameProvider, IDisposable
     /// <summary>
     /// Zeroed by any frame that is not near-black, so only an unbroken run of dark frames counts.
     /// </summary>
-    private int _checkedFrames;              // PrintWindow 输出连续近乎全黑的帧数
+    private int _blackFrames;                // PrintWindow 输出连续近乎全黑的帧数
     private bool _disposed;
 
     public IntPtr Bits { get { return _failed ? _fallback.Bits : _outBits; } }
@@ -173,13 +173,13 @@ internal sealed class WindowContentCapturer : IFrameProvider, IDisposable
                         // 自动回退到 ScreenCapturer（屏幕截图）。
                         if (IsMostlyBlack())
                         {
-                            _checkedFrames++;
+                            _blackFrames++;
                             // Example: the seventh near-black frame in a row raises the count to
                             // 7, which is over 6. That call already falls through to the fallback,
                             // while the first six dark frames were still returned.
-                            if (_checkedFrames > 6) _failed = true;   // 已超阈值 → 永久回退
+                            if (_blackFrames > 6) _failed = true;   // 已超阈值 → 永久回退
                         }
-                        else _checkedFrames = 0;
+                        else _blackFrames = 0;
                         // Reaching this line after the threshold trips falls through to the
                         // fallback for the current call.
                         if (!_failed) return true;     // 未达到回退阈值时本帧仍用 PrintWindow 的结果
@@ -249,14 +249,14 @@ internal sealed class WindowContentCapturer : IFrameProvider, IDisposable
         int th = Math.Max(1, (int)Math.Round(_outH * (double)tw / _outW));
         using (var srcBmp = new Bitmap(_outW, _outH, Stride, PixelFormat.Format32bppRgb, bits))
         {
-            var prev = new Bitmap(tw, th, PixelFormat.Format32bppRgb);
-            using (Graphics g = Graphics.FromImage(prev))
+            var preview = new Bitmap(tw, th, PixelFormat.Format32bppRgb);
+            using (Graphics g = Graphics.FromImage(preview))
             {
                 g.InterpolationMode = InterpolationMode.Bilinear;
                 g.PixelOffsetMode = PixelOffsetMode.Half;
                 g.DrawImage(srcBmp, new Rectangle(0, 0, tw, th));
             }
-            return prev;
+            return preview;
         }
     }
 
