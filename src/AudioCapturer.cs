@@ -271,16 +271,15 @@ namespace ScreenRec
             // 479 output frames (positions 0 through 439.1625).
             double step = _mixRate / (double)TARGET_RATE; // source frames consumed per output frame
             var outl = new List<float>((int)(frames / step * 2 + 8));
-            int N = frames;
             // On the very first block there is no previous frame, so a negative phase is reset to
             // start at input[0].
             if (_phase < 0 && _seenBlocks == 0) _phase = 0;
             double pos = _phase;
             // Stops while i+1 is still inside this block, since each output needs the following
             // source frame.
-            while (pos + 1.0 < N)
+            while (pos + 1.0 < frames)
             {
-                int i = (int)System.Math.Floor(pos);
+                int i = (int)Math.Floor(pos);
                 double frac = pos - i;
                 float l0, r0;
                 // A negative position only happens with the carried phase in [-1, 0): it
@@ -294,9 +293,9 @@ namespace ScreenRec
                 pos += step;
             }
             // carry fractional remainder
-            _phase = pos - N;
+            _phase = pos - frames;
             // remember last frame for the next block's i<0 interpolation
-            _prevL = input[(N-1)*2]; _prevR = input[(N-1)*2+1];
+            _prevL = input[(frames-1)*2]; _prevR = input[(frames-1)*2+1];
             _seenBlocks++;
             output = outl.ToArray();
             outFrames = outl.Count / 2;

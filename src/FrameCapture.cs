@@ -364,7 +364,7 @@ float4 PSMain(VSOut i) : SV_TARGET
                 float v1 = Clamp01((src.Y + src.Height - _monitorRect.Top) / mh);
                 // After clamping, a region entirely off the monitor gives u1 = u0. The 0.0001
                 // floor keeps the size non-zero, and the shader then samples a thin edge strip.
-                SharpDX.Vector4 uv = new Vector4(u0, v0, Math.Max(0.0001f, u1 - u0), Math.Max(0.0001f, v1 - v0));
+                Vector4 uv = new Vector4(u0, v0, Math.Max(0.0001f, u1 - u0), Math.Max(0.0001f, v1 - v0));
                 _ctx.UpdateSubresource(ref uv, _cb);
 
                 RenderFrame();
@@ -441,7 +441,7 @@ float4 PSMain(VSOut i) : SV_TARGET
             _ctx.PixelShader.SetSampler(0, _sampler);
             _ctx.OutputMerger.SetRenderTargets(_rtView);
             _ctx.Rasterizer.State = _rasterizer;
-            _ctx.Rasterizer.SetViewport(0f, 0f, (float)_outW, (float)_outH, 0f, 1f);
+            _ctx.Rasterizer.SetViewport(0f, 0f, _outW, _outH, 0f, 1f);
             _ctx.Draw(3, 0);
         }
 

@@ -124,21 +124,17 @@ namespace ScreenRec
             {
                 IntPtr tok;
                 if (!OpenProcessToken(GetCurrentProcess(), 0x0008, out tok)) return false;
-                IntPtr buf;
-                int ret;
-                IntPtr sidPtr;
-                byte sub;
-                int rid;
                 try
                 {
-                    buf = Marshal.AllocHGlobal(256);
+                    IntPtr buf = Marshal.AllocHGlobal(256);
                     try
                     {
+                        int ret;
                         if (!GetTokenInformation(tok, TokenIntegrityLevel, buf, 256, out ret)) return false;
-                        sidPtr = Marshal.ReadIntPtr(buf);
+                        IntPtr sidPtr = Marshal.ReadIntPtr(buf);
                         if (sidPtr == IntPtr.Zero) return false;
-                        sub = Marshal.ReadByte(sidPtr, 1);
-                        rid = Marshal.ReadInt32(sidPtr, 8 + (sub - 1) * 4);
+                        byte sub = Marshal.ReadByte(sidPtr, 1);
+                        int rid = Marshal.ReadInt32(sidPtr, 8 + (sub - 1) * 4);
                         return rid <= 0x1000;        // = 0x0000(Untrusted) / 0x1000(Low)
                     }
                     finally { Marshal.FreeHGlobal(buf); }

@@ -803,8 +803,7 @@ namespace ScreenRec
                 if (!Native.IsWindow(o.WindowHandle)) return Rectangle.Empty;    // 关了 → 自动停止
                 if (Native.IsIconic(o.WindowHandle)) return _lastRect;           // 最小化 → 沿用上一帧
                 Rectangle rc = Native.GetWindowBounds(o.WindowHandle);
-                bool ok = rc.Width > 0 && rc.Height > 0;
-                return ok ? rc : _lastRect;
+                return rc.Width > 0 && rc.Height > 0 ? rc : _lastRect;
             }
             return o.SourceRect;
         }

@@ -117,8 +117,7 @@ namespace ScreenRec
             // 缺省 (0,0)=左上角。
             int hotX = 0, hotY = 0;
             Native.ICONINFO iconInfo;
-            bool gotInfo = Native.GetIconInfo(ci.hCursor, out iconInfo);
-            if (gotInfo)
+            if (Native.GetIconInfo(ci.hCursor, out iconInfo))
             {
                 hotX = iconInfo.xHotspot;
                 hotY = iconInfo.yHotspot;

@@ -603,7 +603,7 @@ internal sealed class WgcCapturer : IFrameProvider, IDisposable
         // later callbacks return early.
         try { if (_session != null) _session.Dispose(); } catch { }
         try { if (_pool != null) _pool.Dispose(); } catch { }
-        try { if (_item != null) _item = null; } catch { }   // GraphicsCaptureItem 无 IDisposable 接口
+        _item = null;   // GraphicsCaptureItem 无 IDisposable 接口
         // 图形资源：在 _lock 里释放，正在跑的帧回调先做完，之后的回调看到 _disposed 就返回
         lock (_lock)
         {

@@ -205,7 +205,7 @@ internal sealed class WindowContentCapturer : IFrameProvider, IDisposable
         {
             byte* p = (byte*)_outBits.ToPointer();
             int stride = _outW * 4;
-            long sum = 0; int count = 0;
+            long sum = 0;
             // Sampling uses a step of at least 8 pixels. For 1080 rows the step is 135, giving y =
             // 8, 143, … 953; with 1920 columns and a step of 240 that makes 64 samples.
             for (int y = 8; y < _outH; y += Math.Max(8, _outH / 8))
@@ -215,7 +215,6 @@ internal sealed class WindowContentCapturer : IFrameProvider, IDisposable
                     int o = y * stride + x * 4;
                     // Adds the blue, green and red bytes and skips the fourth.
                     sum += p[o] + p[o + 1] + p[o + 2];
-                    count += 3;
                     // The limit applies to the running total, so one sample with B,G,R = 30,20,15
                     // (sum 65) is enough to rule out a black frame.
                     if (sum > 60) return false;     // 已有明显亮度 → 不是黑屏
